@@ -1,0 +1,14 @@
+namespace IxraVex.ControlUnit
+{
+    public static class ControlUnit
+    {
+        /// <summary>
+        /// Always returns null after writing one line to the console.
+        /// </summary>
+        public static int? Test123()
+        {
+            System.Console.WriteLine("Hallo");
+            return null;
+        }
+    }
+}
