@@ -83,6 +83,7 @@ namespace IxraVex.ControlUnit
 
                 Log.Error("An UpdateData task is running. Skipping new task.", "UpdateData");
                 _updateDataTaskIsRunningCount++;
+                _updateTaskLastRuntimeUtc = referenceTimeUtc;
                 // After ten skipped minutes the flag is cleared, so a hung or crashed run can
                 // block new runs for about ten minutes only.
                 if (_updateDataTaskIsRunningCount > 9)
