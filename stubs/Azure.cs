@@ -1,5 +1,5 @@
 // Stand-in for Azure and the members of its management library (Microsoft.Azure.Management.Fluent) that
-// LinkedAzureVm calls. The subscription's VMs are the lines
+// LinkedAzureVm calls; Azure cannot be reached here. The subscription's VMs are the lines
 // "<name> <PowerState>" (Running or Deallocated) of azure-vms.txt in the current directory.
 using System;
 using System.Collections.Generic;

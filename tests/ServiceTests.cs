@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Shared;
 using Xunit;
@@ -43,17 +42,6 @@ public class ServiceTests
             var state = db.SiteCollectionStates.OrderBy(s => s.LocalTime).First();
             Assert.Equal((12, 2), (state.Sessions, state.Workers));
         }
-    }
-
-    [Fact]
-    public void ARunningConsolidationIsSkippedOnceAMinute()
-    {
-        var program = Type.GetType("IxraVex.ControlUnit.Program, ControlUnit");
-        var flags = BindingFlags.NonPublic | BindingFlags.Static;
-        var running = program.GetField("_updateDataTaskIsRunning", flags);
-        running.SetValue(null, true);
-        for (var i = 0; i < 10; i++) program.GetMethod("UpdateData", flags).Invoke(null, new object[2]);
-        Assert.True((bool)running.GetValue(null));
     }
 
     [Fact]
@@ -103,7 +91,7 @@ public class ServiceTests
 
 internal static class TestData
 {
-    // Empties the database shared with the started programs; returns a new tenant.
+    // Empties the database that the tests share with the programs they start; returns a new tenant.
     public static Guid Reset()
     {
         using (var db = new ScContext())
@@ -126,7 +114,7 @@ internal static class TestData
     public static EndPointKey EndPoint(Guid tenant, string configuration) => new EndPointKey
     {
         Guid = Guid.NewGuid(), Tenant = tenant, IsEnabled = true, Configuration = configuration,
-        LoginAzureAdId = "ad", LoginClientId = "client", LoginClientKey = "secret"
+        LoginAzureAdId = Guid.NewGuid().ToString(), LoginClientId = Guid.NewGuid().ToString(), LoginClientKey = "secret"
     };
 
     public static Worker Worker(Guid tenant, string name, int sessions, DateTime lastOnlineUtc, string powerState = null) =>

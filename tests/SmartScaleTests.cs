@@ -68,7 +68,7 @@ public class SmartScaleTests
         {
             Break = true, ScaleParameters = new ScaleParameter { MinWorkers = 1, SessionsPerWorker = 10 }, SmartScaleLicense = new SmartScaleLicense(),
             AlwaysOffConditions = schedule == "always off" ? new() { new Schedule { TimeZone = "UTC", Days = days, To = TimeSpan.FromDays(1) } } : null,
-            // MinWorkers 2 around now in Tokyo, which is not now in UTC.
+            // A minimum of two for the minutes around now in Tokyo, which are not now in UTC.
             Schedules = schedule == "Asia/Tokyo" ? new() { new Schedule { TimeZone = schedule, Days = days, From = tokyo.Add(TimeSpan.FromMinutes(-1)), To = tokyo.Add(TimeSpan.FromMinutes(1)), MinWorkers = 2 } } : null
         };
 

@@ -42,6 +42,7 @@ public class ScConfiguration : DbConfiguration
     public ScConfiguration()
     {
         SetProviderFactory("System.Data.SQLite", SQLiteFactory.Instance);
+        SetProviderFactory("System.Data.SQLite.EF6", SQLiteProviderFactory.Instance);
         SetProviderServices("System.Data.SQLite", (DbProviderServices)SQLiteProviderFactory.Instance.GetService(typeof(DbProviderServices)));
     }
 }
